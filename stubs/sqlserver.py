@@ -1,6 +1,6 @@
 # SQL Server stand-in for the program's check: speaks just enough TDS for System.Data.SqlClient to
 # log in and run a SELECT of @@ServerName, db_Name() and quoted literals joined by +.
-# Usage: python3 stubs/sqlserver.py [server name, else the host name] [port, else 1433]
+# Usage: python3 stubs/sqlserver.py [server name, else the host name]; listens on 127.0.0.1:1433
 import socket, socketserver, struct, sys
 
 NAME = sys.argv[1] if len(sys.argv) > 1 else socket.gethostname()
@@ -42,5 +42,4 @@ class Handler(socketserver.StreamRequestHandler):
 
 
 socketserver.ThreadingTCPServer.allow_reuse_address = True
-port = int(sys.argv[2]) if len(sys.argv) > 2 else 1433
-socketserver.ThreadingTCPServer(('127.0.0.1', port), Handler).serve_forever()
+socketserver.ThreadingTCPServer(('127.0.0.1', 1433), Handler).serve_forever()
